@@ -472,7 +472,8 @@ namespace LunarSaver
             // sceneLen - TRANS; before that the clamp holds it at 0.
             float lB = sB == 2 ? Math.Max(0f, l - (sceneLen - TRANS)) : 0f;
             int nA = Scene(s, false, t, lA);        // outgoing, master order
-            swoop = s == 2 ? SwoopAmount(lA) * (1f - b) : 0f;
+            // the incoming quilt eases its swoop in, so the camera doesn't jump at the slot boundary
+            swoop = s == 2 ? SwoopAmount(lA) * (1f - b) : sB == 2 ? SwoopAmount(lB) * b : 0f;
             // Without a fade only buffer a is filled; b keeps whatever the previous fade left.
             if (b <= 0f) { Finish(nA, t); outp = a; return nA; }
             int nB = Scene(sB, true, t, lB);        // incoming, in its own scene order

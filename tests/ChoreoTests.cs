@@ -52,13 +52,20 @@ namespace LunarSaver.Tests
         }
 
         [Fact]
-        public void SwoopRestsAndHoldsOverTheQuiltCycle()
+        public void SwoopRestsHoldsAndEasesInWithTheQuilt()
         {
             var c = Make(1f);
             Assert.Equal(0f, c.SwoopAmount(1f));
             Assert.Equal(1f, c.SwoopAmount(9f));
             Assert.Equal(0f, c.SwoopAmount(18f));
             Assert.Equal(1f, c.SwoopAmount(19f + 9f));
+
+            // no camera jump where the incoming quilt takes over at 60 s
+            Pose[] p; float before, after;
+            c.Evaluate(59.999, out p, out before);
+            c.Evaluate(60.0, out p, out after);
+            Assert.True(before > 0.5f);
+            Assert.Equal(before, after, 2);
         }
 
         [Fact]
