@@ -20,9 +20,9 @@ namespace LunarSaver
 
         public void Draw(Choreo choreo, Pose[] poses, int n, float swoop)
         {
-            int f = frame++;
-            if (f % FPS != 0) return;
-            float[] pal = choreo.Palette(f / (double)FPS);
+            double t = Time;
+            if (frame++ % FPS != 0) return;      // one line per whole second
+            float[] pal = choreo.Palette(t);
             float x0 = float.MaxValue, x1 = float.MinValue, y0 = float.MaxValue, y1 = float.MinValue, size = 0f, glow = 0f;
             int tinted = 0;
             for (int i = 0; i < n; i++)
@@ -36,7 +36,7 @@ namespace LunarSaver
             }
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
                 "t={0} n={1} swoop={2:0.00} bg={3:0.000},{4:0.000},{5:0.000} x={6:0.00}..{7:0.00} y={8:0.00}..{9:0.00} size={10:0.000} glow={11:0.00} tinted={12}",
-                f / FPS, n, swoop, pal[6], pal[7], pal[8], x0, x1, y0, y1, size / n, glow / n, tinted));
+                (int)t, n, swoop, pal[6], pal[7], pal[8], x0, x1, y0, y1, size / n, glow / n, tinted));
         }
     }
 }
