@@ -27,8 +27,8 @@ namespace LunarSaver
         static readonly float[] KSIZE = {0.85f, 1.05f, 0.70f, 0.70f, 0.60f, 0.75f, 0.65f, 0.90f, 0.95f, 0.85f};
         public float[] Palette(double t)
         {
-            int s; float l, b;
-            Timeline(t, out s, out l, out b);
+            int s; float l, blend;
+            Timeline(t, out s, out l, out blend);
             var cs = new[]
             {
                 new[] {1.0f, 0.12f, 0.05f, 1.0f, 0.75f, 0.25f, 0.035f, 0.004f, 0.008f},
@@ -39,7 +39,7 @@ namespace LunarSaver
             // fade, so colours and poses change in step.
             var a = cs[s]; var c = cs[(s + 1) % 3];
             var o = new float[9];
-            for (int i = 0; i < 9; i++) o[i] = a[i] + (c[i] - a[i]) * b;
+            for (int i = 0; i < 9; i++) o[i] = a[i] + (c[i] - a[i]) * blend;
             return o;
         }
 
@@ -460,7 +460,7 @@ namespace LunarSaver
         // into the outgoing buffer.
         public int Evaluate(double time, out Pose[] outp, out float swoop)
         {
-            int s; float l, b; Timeline(time, out s, out l, out b);
+            int s; float l, blend; Timeline(time, out s, out l, out blend);
             float t = (float)time;
             int sB = (s + 1) % 3;
             // The quilt clock continues from the previous slot's fade: while scene 2 is outgoing
@@ -473,9 +473,9 @@ namespace LunarSaver
             float lB = sB == 2 ? Math.Max(0f, l - (sceneLen - TRANS)) : 0f;
             int nA = Scene(s, false, t, lA);        // outgoing, master order
             // the incoming quilt eases its swoop in, so the camera doesn't jump at the slot boundary
-            swoop = s == 2 ? SwoopAmount(lA) * (1f - b) : sB == 2 ? SwoopAmount(lB) * b : 0f;
+            swoop = s == 2 ? SwoopAmount(lA) * (1f - blend) : sB == 2 ? SwoopAmount(lB) * blend : 0f;
             // Without a fade only buffer a is filled; b keeps whatever the previous fade left.
-            if (b <= 0f) { Finish(nA, t); outp = a; return nA; }
+            if (blend <= 0f) { Finish(nA, t); outp = a; return nA; }
             int nB = Scene(sB, true, t, lB);        // incoming, in its own scene order
             int n = Math.Max(nA, nB);
             // Growing here also resizes a and b, so Scene must be called again after this point to
@@ -486,11 +486,11 @@ namespace LunarSaver
                 // Past one scene's count the other buffer's pose stands in, while the size for
                 // that side is forced to 0, so extra instances grow from or shrink to nothing
                 // instead of popping.
-                var oa = i < nA ? a[i] : this.b[i];
-                var ob = i < nB ? this.b[i] : a[i];
-                // Each instance starts its fade up to 0.35 of the blend later than b, so e reaches
-                // 1 only as b does; q peaks at e = 0.5 and adds the mid-flight lift and glow.
-                float sa = i < nA ? oa.S : 0f, sb = i < nB ? ob.S : 0f, e = Smooth((b - 0.35f * Hash(i, 17)) / 0.65f), q = (float)Math.Sin(Math.PI * e);
+                var oa = i < nA ? a[i] : b[i];
+                var ob = i < nB ? b[i] : a[i];
+                // Each instance starts its fade up to 0.35 later than the blend, so e reaches
+                // 1 only as the blend does; q peaks at e = 0.5 and adds the mid-flight lift and glow.
+                float sa = i < nA ? oa.S : 0f, sb = i < nB ? ob.S : 0f, e = Smooth((blend - 0.35f * Hash(i, 17)) / 0.65f), q = (float)Math.Sin(Math.PI * e);
                 a[i].P = V3.Lerp(oa.P, ob.P, e) + new V3(0f, 0.16f * q * q, 0.5f * q);
                 a[i].R = Q.Slerp(oa.R, ob.R, e);
                 a[i].S = sa + (sb - sa) * e;
