@@ -79,13 +79,12 @@ namespace LunarSaver
         // last TRANS seconds; the quilt wraps back to the lanes.
         public void Timeline(double t, out int scene, out float local, out float blend)
         {   // three scenes, one fade per slot
-            float len = sceneLen;
-            double slot = t / len;
+            double slot = t / sceneLen;
             // Example: sceneLen 30, t 95 gives slot 3.17, scene 0, local 5; the fade runs over
             // local 25.5 to 30 with blend rising smoothly from 0 to 1.
             scene = (int)Math.Floor(slot) % 3;
-            local = (float)(t - Math.Floor(slot) * len);
-            blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+            local = (float)(t - Math.Floor(slot) * sceneLen);
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
 
         static bool Facing(int k) { return k == (int)Sub.Vane; }
@@ -223,7 +222,6 @@ namespace LunarSaver
 
         int SceneDragons(bool toB, float t)
         {
-            float tw = Aspect;
             // trail length shrinks with density
             int trail = Math.Max(16, (int)Math.Round(30f / dens));
             int n = DRAGONS + DRAGONS * trail;
@@ -239,8 +237,8 @@ namespace LunarSaver
                     int i = k < 0 ? d : DRAGONS + d * trail + k;
                     int kind = Kind[i];
                     float lt = t - (k + 1) * 0.16f;   // trail lags by time along the path
-                    V3 pos = DragonPath(d, lt, tw);
-                    V3 nx = (DragonPath(d, lt + 0.05f, tw) - pos).Norm;
+                    V3 pos = DragonPath(d, lt, Aspect);
+                    V3 nx = (DragonPath(d, lt + 0.05f, Aspect) - pos).Norm;
                     float sway = Sin((k + 1) * 0.55 - t * 3);
                     // trail snakes side to side
                     V3 left = V3.Cross(nx, new V3(0, 0, 1)).Norm;
@@ -309,8 +307,7 @@ namespace LunarSaver
             // instances are grouped in threes along the loop
             int mm = (n + 3 - 1) / 3;
 
-            float period = CYC;
-            float u = Mod(lt, period);
+            float u = Mod(lt, CYC);
             float m = Morph(u);
             float diag = (float)Math.Sqrt(tw * tw + hh * hh);
             for (int i = 0; i < n; i++)
@@ -320,7 +317,7 @@ namespace LunarSaver
                 float r = g.Len / diag, v = CoinCell(g);
                 bool on = v > 0, accent = v == 0 && Hash(i, 61) > 0.86f;
                 float bt = Beat(t - g.Len * 0.6f);
-                float sx = (g.X + tw) / (2 * tw), s2 = Sin(sx * 6 - t * 1.0 + g.Y * 1.7), lr = Cos(sx * 6 - t * 1.0 + g.Y * 1.7);
+                float sx = (g.X + tw) / (2 * tw), s2 = Sin(sx * 6 - t + g.Y * 1.7), lr = Cos(sx * 6 - t + g.Y * 1.7);
                 float fl = accent ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0f;
                 int kind = Kind[i];
 
@@ -367,7 +364,7 @@ namespace LunarSaver
                 float k01;
                 if (u < 2.5f) k01 = 0f;
                 else if (u < 13.5f) k01 = Smooth((u - 2.5f - 1.4f * r) / 1.6f);
-                else k01 = 1f - Smooth((u - 13.5f - 1.3f * (float)Hash(i, 13)) / 1.7f);
+                else k01 = 1f - Smooth((u - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
                 // The sine bulge is zero at both ends of the blend, so rest poses are untouched.
                 p[i].P = V3.Lerp(P0.P, P1.P, k01) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * k01));  // bulge toward the camera mid-way
                 p[i].R = Q.Slerp(P0.R, P1.R, k01);
