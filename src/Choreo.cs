@@ -340,7 +340,7 @@ namespace LunarSaver
                 V3 fa = V3.Cross(nx, new V3(0, 0, 1)).Norm, fb = V3.Cross(nx, fa);
                 if (k < 2)
                 {
-                    float rp = th * 6 + t * 0.8f + k * 3.14159f;
+                    float rp = th * 6 + t * 0.8f + k * (float)Math.PI;
                     c += (fa * Cos(rp) + fb * Sin(rp)) * (0.18f - 0.15f * m);
                 }
                 var P1 = new Pose();
@@ -515,9 +515,9 @@ namespace LunarSaver
                 float face = Math.Max(a[i].Calm, 0.3f);   // facing kinds and coins spin least
                 if (FrontOn(kind) || Facing(kind) || kind == (int)Sub.Coin) face = Math.Max(face, 0.75f);
                 a[i].R = a[i].R * Q.Slerp(Spin(i, t), Q.Id, face);
-                if (kind == (int)Sub.Coin) a[i].R = a[i].R * Q.Axis(new V3(0, 0, 1), 0.1f * Sin(t * 1.1 + Hash(i, 55) * 6.28));
-                else if (kind == (int)Sub.Bdr) a[i].R = a[i].R * Q.Axis(new V3(0, 1, 0), 0.6f * Sin(t * 0.8 + Hash(i, 56) * 6.28));
-                a[i].A = kind == (int)Sub.Coin || kind == (int)Sub.Seal ? Sin(t * 1.4 + Hash(i, 61) * 6.28) : 0f;
+                if (kind == (int)Sub.Coin) a[i].R = a[i].R * Q.Axis(new V3(0, 0, 1), 0.1f * Sin(t * 1.1 + Hash(i, 55) * 2 * Math.PI));
+                else if (kind == (int)Sub.Bdr) a[i].R = a[i].R * Q.Axis(new V3(0, 1, 0), 0.6f * Sin(t * 0.8 + Hash(i, 56) * 2 * Math.PI));
+                a[i].A = kind == (int)Sub.Coin || kind == (int)Sub.Seal ? Sin(t * 1.4 + Hash(i, 61) * 2 * Math.PI) : 0f;
             }
         }
     }
