@@ -162,23 +162,23 @@ namespace LunarSaver
 
             // beat focus point drifting over the screen
             var tgt = new V3(0.65f * hw * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
-            float w12 = 2 * (float)Math.PI / 16.0f;
+            float w16 = 2 * (float)Math.PI / 16.0f;
             // lane speed swells and eases on a 16s cycle
-            float nt = t + 0.7f * (t - Sin(w12 * t) / w12);
-            float rad = 0.5f - 0.5f * Cos(w12 * t);
+            float nt = t + 0.7f * (t - Sin(w16 * t) / w16);
+            float rad = 0.5f - 0.5f * Cos(w16 * t);
 
             for (int r = 0; r < rows; r++)
             {
                 float y0 = -1.15f + r * step;
                 float sd = r % 2 == 0 ? 1f : -1f;
-                float sp2 = (0.09f + 0.04f * Hash(r, 3)) * sd;
+                float speed = (0.09f + 0.04f * Hash(r, 3)) * sd;
                 float bph = 0.12f * Sin(r * 2.1) - 0.04f;
                 float cs = WID / cols;
                 for (int c = 0; c < cols; c++)
                 {
                     int i = r * cols + c;
                     int kind = Kind[i];
-                    float x = Mod(c * cs + nt * sp2 + Hash(r, 5) * WID, WID) - WID / 2;
+                    float x = Mod(c * cs + nt * speed + Hash(r, 5) * WID, WID) - WID / 2;
                     // curving, breathing lane
                     float ph = x * 1.7f + r * 1.3f + t * 0.1f;
                     float y = y0 + 0.06f * Sin(ph) + 0.02f * Sin(x * 3.7 - r);
@@ -305,7 +305,7 @@ namespace LunarSaver
             Ensure(n);
             var p = toB ? b : a;
             // instances are grouped in threes along the loop
-            int mm = (n + 3 - 1) / 3;
+            int loops = (n + 3 - 1) / 3;
 
             float u = Mod(lt, CYC);
             float m = Morph(u);
@@ -334,7 +334,7 @@ namespace LunarSaver
                 // --- landmark instance riding the loop ---
                 int k = i % 3;                               // two spiral round the loop, one rides it
                 int loop = i / 3;
-                float th = loop / (float)mm * 2 * (float)Math.PI + t * 0.16f;
+                float th = loop / (float)loops * 2 * (float)Math.PI + t * 0.16f;
                 V3 c = Loop(th, m, t);
                 V3 nx = (Loop(th + 0.01f, m, t) - c).Norm;
                 V3 fa = V3.Cross(nx, new V3(0, 0, 1)).Norm, fb = V3.Cross(nx, fa);
